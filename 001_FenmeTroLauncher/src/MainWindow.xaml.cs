@@ -222,19 +222,19 @@ public partial class MainWindow : Window
             totalBytes = p.TotalBytes,
             currentFile = p.CurrentFile
         }));
-        var service = new UpdateService(_httpClient, new SystemFileStore());
+        var service = new UpdateService(_httpClient, _config.UpdateBaseUrl, _config.UpdatePublicKeyPem, _gameFolder);
         try
         {
-            var plan = await service.CreatePlanAsync(_config.UpdateBaseUrl, _config.ManifestPath, _gameFolder, progress, _closing.Token);
+            var plan = await service.CheckAsync(_launcherPath, progress, _closing.Token);
             // A launcher update takes priority: game files are skipped, and the restarted launcher
             // plans again.
-            if (plan.LauncherUpdate is not null)
+            if (plan.LauncherOutdated)
             {
-                var newLauncher = await service.PrepareLauncherUpdateAsync(plan.BaseUrl, plan.LauncherUpdate, _gameFolder, _launcherPath, progress);
+                var newLauncher = await service.DownloadLauncherAsync(plan, _closing.Token);
                 ReplaceLauncherAndRestart(newLauncher);
                 return;
             }
-            await service.InstallGameAsync(plan.BaseUrl, plan.GameFiles, _gameFolder, progress);
+            await service.ApplyAsync(plan, progress, _closing.Token);
         }
         catch (Exception)
         {
