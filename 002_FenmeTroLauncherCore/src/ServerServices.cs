@@ -59,7 +59,7 @@ public sealed class ServerServices
         var online = root.TryGetProperty("state", out var state) &&
                      string.Equals(state.GetString(), "Online", StringComparison.OrdinalIgnoreCase);
         // A missing or non-integer "players" gives 0, and a negative count is clamped to 0.
-        var players = root.TryGetProperty("players", out var p) && p.TryGetInt32(out var count) ? count : 0;
+        var players = root.TryGetProperty("players", out var p) && p.ValueKind == JsonValueKind.Number && p.TryGetInt32(out var count) ? count : 0;
         return new ServerStatus(online, Math.Max(players, 0));
     }
 
