@@ -40,9 +40,9 @@ public sealed class ServerServicesTests
         var entries = Enumerable.Range(1, 22).Select(i => new { title = i == 1 ? " " : $"Noticia {i}", date = "2026-12-13", tag = "Evento", text = "…" });
         var server = new FakeServer(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(entries) });
 
-        var news = await Services(server).GetNewsAsync(CancellationToken.None);
+        var news = (await Services(server).GetNewsAsync(CancellationToken.None))!;
 
-        Assert.Equal(Enumerable.Range(2, 20).Select(i => $"Noticia {i}"), news!.Select(n => n.Title));
+        Assert.Equal(Enumerable.Range(2, 20).Select(i => $"Noticia {i}"), news.Select(n => n.Title));
         Assert.Equal("Evento", news[0].Tag);
         Assert.Null(await Services(FakeServer.Replying(HttpStatusCode.ServiceUnavailable)).GetNewsAsync(CancellationToken.None));
     }
