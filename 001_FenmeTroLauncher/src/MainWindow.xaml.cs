@@ -28,7 +28,8 @@ public partial class MainWindow : Window
 
     private const string GameExecutable = "Main.exe";
     /// <summary>
-    /// No per-request timeout, so requests end only on completion or cancellation through _closing.
+    /// No client-wide timeout: HttpTimeouts limits each request and download attempt, and _closing
+    /// cancels them all when the window closes.
     /// </summary>
     private readonly HttpClient _httpClient = new() { Timeout = Timeout.InfiniteTimeSpan };
     private readonly CancellationTokenSource _closing = new();

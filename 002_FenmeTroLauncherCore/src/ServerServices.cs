@@ -56,10 +56,12 @@ public sealed class ServerServices
             return ParseStatus(root.GetString() ?? string.Empty);
         }
 
-        var online = root.TryGetProperty("state", out var state) &&
+        // A reply that is not an object, or whose "state" is not a string, reads as offline.
+        var isObject = root.ValueKind == JsonValueKind.Object;
+        var online = isObject && root.TryGetProperty("state", out var state) && state.ValueKind == JsonValueKind.String &&
                      string.Equals(state.GetString(), "Online", StringComparison.OrdinalIgnoreCase);
         // A missing or non-integer "players" gives 0, and a negative count is clamped to 0.
-        var players = root.TryGetProperty("players", out var p) && p.ValueKind == JsonValueKind.Number && p.TryGetInt32(out var count) ? count : 0;
+        var players = isObject && root.TryGetProperty("players", out var p) && p.ValueKind == JsonValueKind.Number && p.TryGetInt32(out var count) ? count : 0;
         return new ServerStatus(online, Math.Max(players, 0));
     }
 
