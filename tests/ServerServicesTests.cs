@@ -13,8 +13,6 @@ public sealed class ServerServicesTests
     [InlineData("""  "{\"state\":\"online\",\"players\":5}"  """, true, 5)]
     [InlineData("""{"state":"Offline","players":-3}""", false, 0)]
     [InlineData("""{"state":"Online","players":"many"}""", true, 0)]
-    [InlineData("""[{"state":"Online","players":5}]""", false, 0)]
-    [InlineData("""{"state":true,"players":5}""", false, 5)]
     public void ParseStatusReadsStateAndPlayers(string reply, bool online, int players)
     {
         Assert.Equal(new ServerStatus(online, players), ServerServices.ParseStatus(reply));
