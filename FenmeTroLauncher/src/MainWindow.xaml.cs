@@ -20,7 +20,7 @@ namespace FenmeTro.Launcher;
 public partial class MainWindow : Window
 {
     private const string UiHost = "launcher.rallevan";
-    private const string UiOrigin = "https://launcher.rallevan";
+    private const string UiOrigin = "https://" + UiHost;
 
     private static readonly TimeSpan StatusInterval = TimeSpan.FromSeconds(30);
 
