@@ -279,9 +279,8 @@ public partial class MainWindow : Window
         gameConfig.Save();
         var start = new System.Diagnostics.ProcessStartInfo(game) { UseShellExecute = false, WorkingDirectory = _gameFolder };
         start.ArgumentList.Add("--rallevan-launch=" + LaunchTicket.Create(DateTimeOffset.UtcNow));
-        // Only indexes 0–9 that refer to a saved account are passed; 10 matches the max sent to
-        // the UI.
-        if (account is >= 0 and < 10 && account < _accounts.Load().Count)
+        // Only indexes below the max sent to the UI that refer to a saved account are passed.
+        if (account is >= 0 and < SavedAccountStore.MaxAccounts && account < _accounts.Load().Count)
         {
             start.ArgumentList.Add($"--rallevan-account={account}");
         }
@@ -301,7 +300,7 @@ public partial class MainWindow : Window
     {
         type = "accounts",
         names = _accounts.Load().Select(a => a.Name),
-        max = 10
+        max = SavedAccountStore.MaxAccounts
     });
 
     private void SaveSettings(JsonNode? node)
