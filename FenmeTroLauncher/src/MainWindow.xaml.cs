@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -348,7 +347,7 @@ public partial class MainWindow : Window
     {
         var news = await _services.GetNewsAsync(_closing.Token);
         // A null result from the service is reported as an empty list with failed set.
-        Send(new { type = "news", items = news ?? (IReadOnlyList<NewsEntry>)Array.Empty<NewsEntry>(), failed = news is null });
+        Send(new { type = "news", items = news ?? Array.Empty<NewsEntry>(), failed = news is null });
     }
 
     /// <summary>
