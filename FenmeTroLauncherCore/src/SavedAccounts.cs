@@ -170,9 +170,8 @@ public sealed class SavedAccountStore
     // Reglas de formato de usuario y contraseña; se aplican al guardar y al leer.
     public static string? Validate(string name, string password)
     {
-        // The name length cap is MaxAccounts (10), so changing that constant changes this rule
-        // too. Names allow '!'..'~' with no space; passwords below also allow space.
-        if (string.IsNullOrEmpty(name) || name.Length > MaxAccounts || !name.All(c => c is > ' ' and <= '~'))
+        // Names allow '!'..'~' with no space; passwords below also allow space.
+        if (string.IsNullOrEmpty(name) || name.Length > 10 || !name.All(c => c is > ' ' and <= '~'))
         {
             return "El usuario debe tener hasta 10 caracteres, sin espacios ni acentos.";
         }
