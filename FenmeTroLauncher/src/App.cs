@@ -3,8 +3,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 
-#pragma warning disable CA1416
-
 namespace FenmeTro.Launcher;
 
 public partial class App : Application

@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using FenmeTro.Launcher.Core;
 
-#pragma warning disable CA1416
-
 namespace FenmeTro.Launcher;
 
 /// <summary>

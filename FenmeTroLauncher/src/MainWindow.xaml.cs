@@ -12,8 +12,6 @@ using System.Windows;
 using FenmeTro.Launcher.Core;
 using Microsoft.Web.WebView2.Core;
 
-#pragma warning disable CA1416
-
 namespace FenmeTro.Launcher;
 
 public partial class MainWindow : Window
